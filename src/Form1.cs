@@ -17,11 +17,11 @@ namespace TaltaVio
 
         private int totallen = 0;
         private string MonitorTemp = Environment.CurrentDirectory;
-        private string ATMTemp = Environment.CurrentDirectory.Substring(0, Environment.CurrentDirectory.LastIndexOf('\\')) + "\\";
+        private string ATMTemp = Environment.CurrentDirectory.Substring(0, Environment.CurrentDirectory.LastIndexOf(Path.DirectorySeparatorChar)) + Path.DirectorySeparatorChar;
         private string bkdir = "";
         private string LogFileName = "";
-        private string ATMSourcedir = "Download\\ATM";
-        private string MonitorSourcedir = "Download\\Monitor";
+        private string ATMSourcedir = "Download" + Path.DirectorySeparatorChar + "ATM";
+        private string MonitorSourcedir = "Download" + Path.DirectorySeparatorChar + "Monitor";
         public bool ATMHaveFile = false;
         private bool MonitorHaveFile = false;
 
@@ -64,7 +64,7 @@ namespace TaltaVio
                 string hourminsec = System.DateTime.Now.ToString("HHmm_ss.fff");
                 // 用時-分-秒區分檔案
                 // 以 keyword 來決定訊息是屬於哪個部分
-                string fileName = LogFileName + "\\" + hourminsec + keyword + ".txt";
+                string fileName = LogFileName + Path.DirectorySeparatorChar + hourminsec + keyword + ".txt";
 
                 // 為寫入 log 順序與DateTime一致，造成 lock
                 ManualResetEvent.WaitOne();
@@ -148,7 +148,7 @@ namespace TaltaVio
                         if (!IsFileLocked(file))
                         {
                             FileInfo f = new FileInfo(file);
-                            f.CopyTo(DestinationPath + "\\" + f.Name, true);
+                            f.CopyTo(DestinationPath + Path.DirectorySeparatorChar + f.Name, true);
                             Progress.Addprogess();
                             Application.DoEvents();
                             System.Threading.Thread.Sleep(50);
@@ -160,7 +160,7 @@ namespace TaltaVio
                         DirectoryInfo f = new DirectoryInfo(folder);
                         if (!f.Name.Contains("git"))
                         {
-                            CopyDirectory(folder, DestinationPath + "\\" + f.Name, true);
+                            CopyDirectory(folder, DestinationPath + Path.DirectorySeparatorChar + f.Name, true);
                         }
                     }
                 }
@@ -353,7 +353,7 @@ namespace TaltaVio
         {
             try
             {
-                System.Diagnostics.ProcessStartInfo procInfo = new System.Diagnostics.ProcessStartInfo(Environment.CurrentDirectory + "\\MiterenConsole.exe");
+                System.Diagnostics.ProcessStartInfo procInfo = new System.Diagnostics.ProcessStartInfo(Environment.CurrentDirectory + Path.DirectorySeparatorChar + "MiterenConsole.exe");
                 procInfo.UseShellExecute = false;
                 procInfo.Arguments = "MonitorStart";
                 System.Diagnostics.Process.Start(procInfo);
@@ -369,7 +369,7 @@ namespace TaltaVio
         {
             try
             {
-                System.Diagnostics.ProcessStartInfo procInfo = new System.Diagnostics.ProcessStartInfo(Environment.CurrentDirectory + "\\MiterenDetection.exe");
+                System.Diagnostics.ProcessStartInfo procInfo = new System.Diagnostics.ProcessStartInfo(Environment.CurrentDirectory + Path.DirectorySeparatorChar + "MiterenDetection.exe");
                 procInfo.UseShellExecute = false;
                 procInfo.Arguments = "DetectionStart";
                 System.Diagnostics.Process.Start(procInfo);
@@ -391,8 +391,8 @@ namespace TaltaVio
                 this.Hide();
                 try
                 {
-                    string VersionNumber = VersionNum(Environment.CurrentDirectory.Substring(0, Environment.CurrentDirectory.LastIndexOf('\\')) + "\\\\" + MiterenConsole.Form1.application + ".exe");
-                    bkdir = "C:\\backup\\" + VersionNumber;
+                    string VersionNumber = VersionNum(Environment.CurrentDirectory.Substring(0, Environment.CurrentDirectory.LastIndexOf(Path.DirectorySeparatorChar)) + Path.DirectorySeparatorChar + MiterenConsole.Form1.application + ".exe");
+                    bkdir = "C:" + Path.DirectorySeparatorChar + "backup" + Path.DirectorySeparatorChar + VersionNumber;
                     if (!Directory.Exists(bkdir))
                     {
                         Directory.CreateDirectory(bkdir);
@@ -406,10 +406,10 @@ namespace TaltaVio
 
                 // 檢查log框框
                 string dateinfo = System.DateTime.Now.ToString("yyyy-MM-dd");
-                LogFileName = "Log\\exception\\" + dateinfo;
+                LogFileName = "Log" + Path.DirectorySeparatorChar + "exception" + Path.DirectorySeparatorChar + dateinfo;
                 if (!Directory.Exists(LogFileName))
                 {
-                    System.IO.Directory.CreateDirectory("Log\\exception\\" + dateinfo);
+                    System.IO.Directory.CreateDirectory("Log" + Path.DirectorySeparatorChar + "exception" + Path.DirectorySeparatorChar + dateinfo);
                 }
 
                 // 檢查檔案框框
@@ -463,10 +463,10 @@ namespace TaltaVio
             try
             {
                 //创建一个快捷方式对象
-                IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)new IWshRuntimeLibrary.WshShell().CreateShortcut(Environment.GetFolderPath(Environment.SpecialFolder.Startup) + "\\TaltaVio" + "-shorcut.lnk");
+                IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)new IWshRuntimeLibrary.WshShell().CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "TaltaVio" + "-shorcut.lnk"));
                 //指定目标路径
                 shortcut.Arguments = "";
-                shortcut.TargetPath = System.Environment.CurrentDirectory + "\\TaltaVio.exe";
+                shortcut.TargetPath = System.Environment.CurrentDirectory + Path.DirectorySeparatorChar + "TaltaVio.exe";
                 //这个属性指定应用程序的使用方式，如最小化、最大化、标准，分别对应1，3，7。
                 shortcut.WindowStyle = 1;
                 //备注
