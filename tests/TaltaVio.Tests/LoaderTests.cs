@@ -237,6 +237,18 @@ namespace TaltaVio.Tests
             Assert.Empty(Directory.GetFileSystemEntries(InLoader("Download", "ATM")));
         }
 
+        // the backup copy steps the bar before updatetest sets its range
+        [Fact]
+        public void ProgressStepsStopAtTheMaximum()
+        {
+            using (var progress = new progressForm())
+            {
+                progress.Set(0, 1);
+                progress.Addprogess();
+                progress.Addprogess();
+            }
+        }
+
         [Fact]
         public void OtherDatagramOrEmptyDownloadStartsNoAtmUpdate()
         {
