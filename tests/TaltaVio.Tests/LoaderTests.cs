@@ -17,7 +17,7 @@ namespace TaltaVio.Tests
     {
         public readonly string Parent = Path.Combine(Path.GetTempPath(), "TaltaVio-" + Guid.NewGuid().ToString("N"));
         public readonly string Folder;
-        public readonly int[] ConsolesAtLoad, DetectionsAtLoad;
+        public readonly bool StartedAtLoad;
         public Form1 Form;
 
         public LoadedLoader()
@@ -42,9 +42,7 @@ namespace TaltaVio.Tests
             thread.Start();
             loaded.Wait();
             // a started process shows its own command line once it has run exec
-            Until(() => Started("MiterenConsole.exe").Any() && Started("MiterenDetection.exe").Any());
-            ConsolesAtLoad = Started("MiterenConsole.exe");
-            DetectionsAtLoad = Started("MiterenDetection.exe");
+            StartedAtLoad = Until(() => Started("MiterenConsole.exe").Any() && Started("MiterenDetection.exe").Any());
         }
 
         public static bool Until(Func<bool> condition)
@@ -151,8 +149,7 @@ namespace TaltaVio.Tests
             Assert.True(Directory.Exists(InLoader("Log", "exception", date)));
             Assert.True(Directory.Exists(InLoader("C:", "backup", "1.2.3.4")));
             Assert.Contains("TargetPath=" + InLoader("TaltaVio.exe"), File.ReadAllLines(InLoader("TaltaVio-shorcut.lnk")));
-            Assert.NotEmpty(loader.ConsolesAtLoad);
-            Assert.NotEmpty(loader.DetectionsAtLoad);
+            Assert.True(loader.StartedAtLoad);
         }
 
         [Fact]
