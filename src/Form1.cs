@@ -78,7 +78,8 @@ namespace TaltaVio
             }
             catch (Exception ex)
             {
-                await Output(ex.ToString(), "OutputErrorLoader");
+                if (keyword != "OutputErrorLoader")
+                    await Output(ex.ToString(), "OutputErrorLoader");
             }
 
         }
@@ -132,7 +133,7 @@ namespace TaltaVio
         }
 
         // 遞迴去複製資料夾
-        private async void CopyDirectory(string SourcePath, string DestinationPath, bool overwriteexisting)
+        private async System.Threading.Tasks.Task CopyDirectory(string SourcePath, string DestinationPath, bool overwriteexisting)
         {
             try
             {
@@ -160,7 +161,7 @@ namespace TaltaVio
                         DirectoryInfo f = new DirectoryInfo(folder);
                         if (!f.Name.Contains("git"))
                         {
-                            CopyDirectory(folder, DestinationPath + Path.DirectorySeparatorChar + f.Name, true);
+                            await CopyDirectory(folder, DestinationPath + Path.DirectorySeparatorChar + f.Name, true);
                         }
                     }
                 }
@@ -168,6 +169,7 @@ namespace TaltaVio
             catch (Exception ex)
             {
                 await Output(ex.ToString(), "CopyFileError");
+                throw;
             }
         }
 
@@ -224,13 +226,13 @@ namespace TaltaVio
                 if (ATMHaveFile)
                 {
                     Check_file.Stop();
-                    CopyDirectory(ATMSourcedir, bkdir, true);
+                    await CopyDirectory(ATMTemp, bkdir, true);
                     int len = ComputeLen(ATMSourcedir);
                     Progress.Set(0, len);
                     totallen = 0;
                     len = 0;
                     Progress.Show();
-                    CopyDirectory(ATMSourcedir, ATMTemp, true);
+                    await CopyDirectory(ATMSourcedir, ATMTemp, true);
                     Progress.Maxprogess();
                     Progress.Hide();
                     // 讓檔案可以完全放置好
@@ -252,6 +254,8 @@ namespace TaltaVio
             {
                 await Output(ex.ToString(), "ATMUpdateError");
                 DeleteFolder(ATMSourcedir);
+                Progress.Hide();
+                Check_file.Start();
             }
 
         }
@@ -288,7 +292,7 @@ namespace TaltaVio
                     System.Threading.Thread.Sleep(3000);
                     try
                     {
-                        CopyDirectory(MonitorSourcedir, MonitorTemp, true);
+                        await CopyDirectory(MonitorSourcedir, MonitorTemp, true);
                         DeleteFolder(MonitorSourcedir);
                     }
                     catch (Exception ex)
@@ -332,7 +336,7 @@ namespace TaltaVio
                         DirectoryInfo f = new DirectoryInfo(folder);
                         if (f.Name.Contains("_git2"))
                         {
-                            f.Delete();
+                            f.Delete(true);
                         }
                         else
                         {
@@ -392,7 +396,7 @@ namespace TaltaVio
                 try
                 {
                     string VersionNumber = VersionNum(Environment.CurrentDirectory.Substring(0, Environment.CurrentDirectory.LastIndexOf(Path.DirectorySeparatorChar)) + Path.DirectorySeparatorChar + MiterenConsole.Form1.application + ".exe");
-                    bkdir = "C:" + Path.DirectorySeparatorChar + "backup" + Path.DirectorySeparatorChar + VersionNumber;
+                    bkdir = Environment.GetEnvironmentVariable("SystemDrive") + Path.DirectorySeparatorChar + "backup" + Path.DirectorySeparatorChar + VersionNumber;
                     if (!Directory.Exists(bkdir))
                     {
                         Directory.CreateDirectory(bkdir);

@@ -29,9 +29,16 @@ namespace TaltaVio
 
             foreach (Process p in procs)
             {
-                if ((p.Id != curr.Id) &&
-                    (p.MainModule.FileName == curr.MainModule.FileName))
-                    return p;
+                try
+                {
+                    if ((p.Id != curr.Id) &&
+                        (p.MainModule.FileName == curr.MainModule.FileName))
+                        return p;
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    // another session's process, which this user may not read
+                }
             }
             return null;
         }

@@ -11,17 +11,21 @@ using Xunit;
 
 namespace TaltaVio.Tests
 {
-    // One Form1, run as Program.Main runs it, in a fresh loader folder inside a parent folder with ATM.exe:
-    // the working folder is process-wide, and Form1 listens on UDP 2236 until the tests end.
+    // One Form1, run as Program.Main runs it, in a fresh loader folder inside a parent folder with ATM.exe,
+    // with its system drive beside them: the working folder is process-wide, and Form1 listens on UDP 2236 until the tests end.
     public class LoadedLoader : IDisposable
     {
-        public readonly string Parent = Path.Combine(Path.GetTempPath(), "TaltaVio-" + Guid.NewGuid().ToString("N"));
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "TaltaVio-" + Guid.NewGuid().ToString("N"));
+        public readonly string Parent, Drive;
         public readonly string Folder;
         public readonly bool StartedAtLoad;
         public Form1 Form;
 
         public LoadedLoader()
         {
+            Parent = Path.Combine(Root, "ATM");
+            Drive = Path.Combine(Root, "C");
+            Environment.SetEnvironmentVariable("SystemDrive", Drive);
             Folder = Path.Combine(Parent, "Loader");
             Directory.CreateDirectory(Folder);
             string output = Path.GetDirectoryName(typeof(Form1).Assembly.Location);
@@ -73,7 +77,7 @@ namespace TaltaVio.Tests
         {
             End("MiterenConsole.exe");
             End("MiterenDetection.exe");
-            Directory.Delete(Parent, true);
+            Directory.Delete(Root, true);
         }
     }
 
@@ -116,7 +120,7 @@ namespace TaltaVio.Tests
 
         private static void Files(string folder, string name)
         {
-            foreach (string sub in new[] { "", "sub", ".git" })
+            foreach (string sub in new[] { "", "sub", ".git", "lib_git2" })
             {
                 Directory.CreateDirectory(Path.Combine(folder, sub));
                 File.WriteAllText(Path.Combine(folder, sub, name), name);
@@ -147,13 +151,13 @@ namespace TaltaVio.Tests
             Assert.True(Directory.Exists(InLoader("Download", "ATM")));
             Assert.True(Directory.Exists(InLoader("Download", "Monitor")));
             Assert.True(Directory.Exists(InLoader("Log", "exception", date)));
-            Assert.True(Directory.Exists(InLoader("C:", "backup", "1.2.3.4")));
+            Assert.True(Directory.Exists(Path.Combine(loader.Drive, "backup", "1.2.3.4")));
             Assert.Contains("TargetPath=" + InLoader("TaltaVio.exe"), File.ReadAllLines(InLoader("TaltaVio-shorcut.lnk")));
             Assert.True(loader.StartedAtLoad);
         }
 
         [Fact]
-        public void CheckFileTickUpdatesMonitorWhenItsWindowIsGone()
+        public void CheckFileTickUpdatesMonitorWhenItsWindowIsGoneAndKeepsAnUpdateThatFailsToCopy()
         {
             int[] consoles = null, detections = null;
             OnForm(() =>
@@ -171,6 +175,32 @@ namespace TaltaVio.Tests
             Assert.True(LoadedLoader.Until(() => loader.Started("MiterenConsole.exe").Except(consoles).Any()));
             Assert.True(LoadedLoader.Until(() => loader.Started("MiterenDetection.exe").Except(detections).Any()));
             Assert.True(LoadedLoader.Until(() => Logged("MonitorUpdatesuccess") == 1));
+
+            using (File.Open(InLoader("monitor.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+                OnForm(() =>
+                {
+                    NoMonitor();
+                    Files(InLoader("Download", "Monitor"), "monitor.txt");
+                    Tick("Check_file_Tick");
+                });
+            Assert.True(LoadedLoader.Until(() => Logged("UpdateMonitorError") == 1));
+            Assert.True(File.Exists(InLoader("Download", "Monitor", "sub", "monitor.txt")));
+            Directory.Delete(InLoader("Download", "Monitor"), true);
+            Directory.CreateDirectory(InLoader("Download", "Monitor"));
+        }
+
+        [Fact]
+        public void OutputReturnsWhenTheLogFolderIsGone()
+        {
+            Directory.Delete(InLoader("Log"), true);
+            try
+            {
+                Assert.True(loader.Form.Output("lost", "Lost").Wait(5000));
+            }
+            finally
+            {
+                Directory.CreateDirectory(InLoader("Log", "exception", date));
+            }
         }
 
         [Fact]
@@ -215,6 +245,7 @@ namespace TaltaVio.Tests
         [Fact]
         public void ConfirmedAtmUpdateBacksUpCopiesAndEmptiesDownloadOnceAnswered()
         {
+            File.WriteAllText(Path.Combine(loader.Parent, "atm.txt"), "installed");
             Files(InLoader("Download", "ATM"), "atm.txt");
             OnForm(() => Tick("Check_file_Tick"));
             Send("ATMSureUpdate");
@@ -222,8 +253,11 @@ namespace TaltaVio.Tests
             Assert.True(LoadedLoader.Until(() => (box = MessageBoxForm()) != null));
 
             Assert.Contains("檔案升級完成即將重新啟動", box.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Select(f => f.GetValue(box)));
-            Assert.True(File.Exists(InLoader("C:", "backup", "1.2.3.4", "sub", "atm.txt")));
-            Assert.True(File.Exists(Path.Combine(loader.Parent, "atm.txt")));
+            string backup = Path.Combine(loader.Drive, "backup", "1.2.3.4");
+            Assert.Equal("installed", File.ReadAllText(Path.Combine(backup, "atm.txt")));
+            Assert.True(File.Exists(Path.Combine(backup, "ATM.exe")));
+            Assert.True(File.Exists(Path.Combine(backup, "Loader", "MiterenConsole.exe")));
+            Assert.Equal("atm.txt", File.ReadAllText(Path.Combine(loader.Parent, "atm.txt")));
             Assert.True(File.Exists(Path.Combine(loader.Parent, "sub", "atm.txt")));
             Assert.False(Directory.Exists(Path.Combine(loader.Parent, ".git")));
             Assert.Contains(Application.OpenForms.OfType<progressForm>(), f => !f.Visible);
