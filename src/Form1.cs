@@ -217,7 +217,7 @@ namespace TaltaVio
         }
 
         #region 取代
-        private async void updatetest()
+        private async void UpdateATM()
         {
             try
             {
@@ -511,7 +511,7 @@ namespace TaltaVio
             {
                 Console.WriteLine("ATMUpdate : " + _udpSocket.ATMSureUpdate.ToString());
                 _udpSocket.ATMSureUpdate = false;
-                updatetest();
+                UpdateATM();
             }
         }
     }

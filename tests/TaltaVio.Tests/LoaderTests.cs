@@ -268,7 +268,7 @@ namespace TaltaVio.Tests
             Assert.Empty(Directory.GetFileSystemEntries(InLoader("Download", "ATM")));
         }
 
-        // the backup copy steps the bar before updatetest sets its range
+        // the backup copy steps the bar before UpdateATM sets its range
         [Fact]
         public void ProgressStepsStopAtTheMaximum()
         {
