@@ -16,8 +16,8 @@ namespace TaltaVio
         private progressForm Progress = new progressForm();
 
         private int totallen = 0;
-        private string MonitorTemp = Environment.CurrentDirectory;
-        private string ATMTemp = Environment.CurrentDirectory.Substring(0, Environment.CurrentDirectory.LastIndexOf(Path.DirectorySeparatorChar)) + Path.DirectorySeparatorChar;
+        private string MonitorTargetdir = Environment.CurrentDirectory;
+        private string ATMTargetdir = Environment.CurrentDirectory.Substring(0, Environment.CurrentDirectory.LastIndexOf(Path.DirectorySeparatorChar)) + Path.DirectorySeparatorChar;
         private string bkdir = "";
         private string LogFileName = "";
         private string ATMSourcedir = "Download" + Path.DirectorySeparatorChar + "ATM";
@@ -226,13 +226,13 @@ namespace TaltaVio
                 if (ATMHaveFile)
                 {
                     Check_file.Stop();
-                    await CopyDirectory(ATMTemp, bkdir, true);
+                    await CopyDirectory(ATMTargetdir, bkdir, true);
                     int len = ComputeLen(ATMSourcedir);
                     Progress.Set(0, len);
                     totallen = 0;
                     len = 0;
                     Progress.Show();
-                    await CopyDirectory(ATMSourcedir, ATMTemp, true);
+                    await CopyDirectory(ATMSourcedir, ATMTargetdir, true);
                     Progress.Maxprogess();
                     Progress.Hide();
                     // 讓檔案可以完全放置好
@@ -292,7 +292,7 @@ namespace TaltaVio
                     System.Threading.Thread.Sleep(3000);
                     try
                     {
-                        await CopyDirectory(MonitorSourcedir, MonitorTemp, true);
+                        await CopyDirectory(MonitorSourcedir, MonitorTargetdir, true);
                         DeleteFolder(MonitorSourcedir);
                     }
                     catch (Exception ex)
@@ -427,9 +427,9 @@ namespace TaltaVio
                     System.IO.Directory.CreateDirectory(ATMSourcedir);
                 }
 
-                if (!Directory.Exists(ATMTemp))
+                if (!Directory.Exists(ATMTargetdir))
                 {
-                    System.IO.Directory.CreateDirectory(ATMTemp);
+                    System.IO.Directory.CreateDirectory(ATMTargetdir);
                 }
 
                 //開起監控的function
